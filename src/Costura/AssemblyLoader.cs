@@ -41,6 +41,7 @@ namespace Costura
             assemblyNames.Add("entityframework", "costura.entityframework.dll.compressed");
         }
 
+        [System.Runtime.CompilerServices.ModuleInitializer]
         public static void Attach()
         {
             // Exchange sets the flag to 1 and returns the old value. Even under a race, only the
