@@ -34,17 +34,18 @@ namespace HildaCrypt.Tests
             using (FileStream output = File.Create(path))
             {
                 rsa.FromXmlString(publicKeyXml);
+                string extension = Path.GetExtension(path);
                 byte[] key = rsa.Encrypt(aes.Key, true);
                 byte[] iv = rsa.Encrypt(aes.IV, true);
-                byte[] header = new byte[Path.GetExtension(path) == ".HCY!" ? 3000 : 544];
-                if (header.Length == 3000)
+                byte[] header = new byte[extension == ".HCY!" ? 3000 : 544];
+                if (extension == ".HCY!")
                 {
                     string xml = string.Format("<HILDACRYPT><KEY>{0}</KEY><IV>{1}</IV><FileLen>{2}</FileLen></HILDACRYPT>", Convert.ToBase64String(key), Convert.ToBase64String(iv), original.Length);
                     Encoding.Unicode.GetBytes(xml).CopyTo(header, 0);
                 }
                 else
                 {
-                    byte[] marker = Encoding.ASCII.GetBytes(Path.GetExtension(path) == ".mike" ? "0200" : "HERMES");
+                    byte[] marker = Encoding.ASCII.GetBytes(extension == ".mike" ? "0200" : "HERMES");
                     marker.CopyTo(header, 0);
                     BitConverter.GetBytes((ulong)original.Length).CopyTo(header, marker.Length);
                     key.CopyTo(header, marker.Length + 8);
