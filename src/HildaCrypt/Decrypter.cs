@@ -73,7 +73,7 @@ namespace HildaCrypt
         public Decrypter(BaseConfig config)
             : base(config)
         {
-            var variants = new List<VariantConfig>();
+            Variants = new List<VariantConfig>();
 
             // Unset fields stay at their defaults, which is what FileIsSupported compares against
             // to mean "no variant".
@@ -106,7 +106,7 @@ namespace HildaCrypt
                 meta.OriginalFileLength = Convert.ToInt64(document.SelectSingleNode("/HILDACRYPT/FileLen")?.InnerText);
                 return meta;
             };
-            variants.Add(variant1);
+            Variants.Add(variant1);
 
             VariantConfig variant2 = default(VariantConfig);
             variant2.FileMarker = Encoding.ASCII.GetBytes("HERMES");
@@ -132,7 +132,7 @@ namespace HildaCrypt
                     OriginalFileLength = (long)BitConverter.ToUInt64(fileLength, 0)
                 };
             };
-            variants.Add(variant2);
+            Variants.Add(variant2);
 
             VariantConfig variant3 = default(VariantConfig);
             variant3.FileMarker = Encoding.ASCII.GetBytes("0200");
@@ -157,9 +157,7 @@ namespace HildaCrypt
                     OriginalFileLength = (long)BitConverter.ToUInt64(fileLength, 0)
                 };
             };
-            variants.Add(variant3);
-
-            Variants = variants;
+            Variants.Add(variant3);
 
             // Lines are split on the platform newline and empty lines dropped. Each line must be a
             // complete RSA key in XML form.
@@ -195,8 +193,7 @@ namespace HildaCrypt
 
             // The parser consumes the header, leaving inputStream where the ciphertext begins.
             FileMeta meta = variant.GetFileMeta(inputStream);
-            bool keyDecrypted = DecryptMeta(ref meta);
-            if (!keyDecrypted)
+            if (!DecryptMeta(ref meta))
             {
                 throw new Exception("Unable to decrypt file key");
             }
@@ -245,13 +242,11 @@ namespace HildaCrypt
         /// </summary>
         protected static byte[] RSADecrypt(byte[] ciphertext, string KeyXML)
         {
-            byte[] result = null;
             using (RSACryptoServiceProvider RSA = new RSACryptoServiceProvider())
             {
                 RSA.FromXmlString(KeyXML);
-                result = RSA.Decrypt(ciphertext, true);
+                return RSA.Decrypt(ciphertext, true);
             }
-            return result;
         }
     }
 }
