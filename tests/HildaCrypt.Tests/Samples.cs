@@ -13,8 +13,6 @@ namespace HildaCrypt.Tests
 {
     internal static class Samples
     {
-        public static readonly string[] Extensions = { ".HCY!", ".liluzivert", ".mike" };
-
         /// <summary>
         /// The public half of the first key that the program ships.
         /// </summary>
